@@ -240,7 +240,7 @@ namespace MagPang
             bool passed = completed && TrainingGoal.IsPass(result, target, tolerance);
             cycle.Attempt = attempt; cycle.EndMs = end;
             cycle.JumpCompletionMs = completed ? result.JumpCompletionMs : (long?)null;
-            cycle.State = !completed ? LiveTimelineCycleState.Aborted : (passed ? LiveTimelineCycleState.Complete : LiveTimelineCycleState.Failed);
+            cycle.State = !completed ? LiveTimelineCycleState.Aborted : (passed ? LiveTimelineCycleState.Success : LiveTimelineCycleState.Failure);
             cycle.TargetCycleMs = target; cycle.ToleranceMs = tolerance; cycle.RestartGapMs = result.RestartGapMs;
             cycle.SharedAttackKey = result.SharedAttackKey; cycle.SharedAttackInput = result.SharedAttackInput;
             cycle.ChargeToMagnumMinMs = result.ChargeToMagnumMinMs; cycle.ChargeToMagnumMaxMs = result.ChargeToMagnumMaxMs;

@@ -5,7 +5,7 @@ namespace MagPang
 {
 public enum Skill { Magnum, DoubleFang, Ducking, Sway, Jump }
 public enum ChartTabKind { Timeline, Intervals, Trend, History }
-public enum CycleViolationKind { RestartGap, ChargeToMagnum, MagnumToDouble, DoubleToRelease, ChargeHold, Sequence, ChargeOverlap, Clock, MissingJump, GoalTooEarly, GoalTooLate }
+public enum CycleViolationKind { RestartGap, ChargeToMagnum, MagnumToDouble, DoubleToRelease, ChargeHold, Sequence, ChargeOverlap, Clock, MissingJump, GoalTooEarly, GoalTooLate, Abort }
 public enum LiveTimelineEventKind { Input, Break, Resume, TimeError }
 public enum LiveTimelineCycleState { Running, Success, Failure, Aborted }
 /// <summary>

@@ -540,7 +540,7 @@ namespace MagPang
             foreach (Control tag in judgementTags.Controls)
             {
                 CycleViolation failure = tag.Tag as CycleViolation;
-                if (failure == null || failure.Kind != CycleViolationKind.JumpRestartDelay) continue;
+                if (failure == null || failure.Kind != CycleViolationKind.RestartGap) continue;
                 if (failure.ActualMs == 0 && failure.MinimumMs == 30 && failure.DeltaMs == -30 &&
                     tag is Label && tag.Text.Contains("0ms") && tag.Text.Contains("30ms 부족"))
                     restartTag = true;
@@ -667,7 +667,7 @@ namespace MagPang
             FeedMappedInput(Skill.Sway, false, 2553);
             FeedMappedInput(Skill.Ducking, true, 2560);
             timeline.Advance(2620);
-            if (timeline.CycleCount != 5 || timeline.GetCycle(4).State != LiveTimelineCycleState.InProgress ||
+            if (timeline.CycleCount != 5 || timeline.GetCycle(4).State != LiveTimelineCycleState.Running ||
                 timeline.GetCycle(4).EndMs.HasValue)
                 throw new InvalidOperationException("An unfinished cycle must stay open without a success or failure verdict.");
             // The pause closes the open group at stream time 1600, which is the pause tick minus
@@ -1784,6 +1784,7 @@ namespace MagPang
             using (Bitmap bitmap = new Bitmap(Width, Height))
             {
                 DrawToBitmap(bitmap, new Rectangle(0, 0, Width, Height));
+                DrawChildren(this, bitmap, Location);
                 RequireChartPixels(bitmap, chartTabs.SelectedTab.Controls[0]);
                 bitmap.Save(Path.Combine(directory, fileName), System.Drawing.Imaging.ImageFormat.Png);
             }
@@ -1797,6 +1798,7 @@ namespace MagPang
                 using (Bitmap bitmap = new Bitmap(dialog.Width, dialog.Height))
                 {
                     dialog.DrawToBitmap(bitmap, new Rectangle(0, 0, dialog.Width, dialog.Height));
+                    DrawChildren(dialog, bitmap, dialog.Location);
                     bitmap.Save(Path.Combine(directory,
                         sharedAttackKey ? "training-settings-shared.png" : "training-settings.png"),
                         System.Drawing.Imaging.ImageFormat.Png);
@@ -1838,6 +1840,24 @@ namespace MagPang
             control.PerformLayout();
             if (form != null) form.Update();
             GC.KeepAlive(handle);
+        }
+
+        /// <summary>
+        /// Mono's DrawToBitmap paints only the control itself, not its children as .NET does, so
+        /// there the visible children are painted over it, back to front, at their place in the
+        /// window whose top left is origin.
+        /// </summary>
+        private static void DrawChildren(Control parent, Bitmap bitmap, Point origin)
+        {
+            if (Type.GetType("Mono.Runtime") == null) return;
+            for (int i = parent.Controls.Count - 1; i >= 0; i--)
+            {
+                Control child = parent.Controls[i];
+                if (!child.Visible) continue;
+                Point place = child.PointToScreen(Point.Empty);
+                child.DrawToBitmap(bitmap, new Rectangle(place.X - origin.X, place.Y - origin.Y, child.Width, child.Height));
+                DrawChildren(child, bitmap, origin);
+            }
         }
 
         private void RequireChartPixels(Bitmap bitmap, Control chart)

@@ -307,10 +307,10 @@ public static class SelfTests {
         Check("legacy recovery basis changes only reference metadata", delegate() {
             // The legacy basis changes only the recovery value stored in the reference: 470-410=60
             // from release, or 470-440=30 from the jump.
-            foreach (RecoveryBasis basis in new RecoveryBasis[] { RecoveryBasis.ChargeRelease, RecoveryBasis.Jump }) {
+            foreach (RecoveryBasis basis in new RecoveryBasis[] { RecoveryBasis.Release, RecoveryBasis.Jump }) {
                 Session session = new Session(); session.Engine.Basis = basis;
                 session.Engine.Feed(Skill.Ducking, true, 0); Finish(session, Skill.Ducking, 0, 80, 260, 410, 440); session.Engine.Feed(Skill.Sway, true, 470);
-                CycleResult reference = Reference(session); Valid(reference); Equal(reference.RecoveryMs, basis == RecoveryBasis.ChargeRelease ? 60 : 30, "reference basis");
+                CycleResult reference = Reference(session); Valid(reference); Equal(reference.RecoveryMs, basis == RecoveryBasis.Release ? 60 : 30, "reference basis");
                 Finish(session, Skill.Sway, 470, 80, 260, 410, 440); Valid(session.Jumps[1]); Equal(session.Jumps[1].RestartGapMs, 30, "restart condition does not depend on the legacy basis");
             }
         }, ref passed, failures);
@@ -1377,7 +1377,7 @@ public static class SelfTests {
                     bool chargeSelected = (mask & (skill == Skill.Ducking ? 4 : 8)) != 0, jumpSelected = (mask & 16) != 0;
                     // The charge cue and the jump cue share the final deadline, so when both are
                     // on they play as one combined cue.
-                    if (chargeSelected || jumpSelected) expected.Add(chargeSelected && jumpSelected ? GuideCueTarget.ChargeAndJump : chargeSelected ? GuideCueTarget.ChargeRelease : GuideCueTarget.Jump);
+                    if (chargeSelected || jumpSelected) expected.Add(chargeSelected && jumpSelected ? GuideCueTarget.ChargeReleaseAndJump : chargeSelected ? GuideCueTarget.ChargeRelease : GuideCueTarget.Jump);
                     // 1080, 1260 and 1500 are the default Magnum, Double and final deadlines for a
                     // charge at 1000 and target 500.
                     foreach (long time in new long[] { 1080, 1260, 1500 }) { session.Now = time; session.Guide.CheckDue(); }

@@ -169,7 +169,7 @@ namespace MagPang
         /// drawing.
         /// </summary>
         protected override void OnPaint(PaintEventArgs e) { base.OnPaint(e); hits.Clear(); e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; }
-        protected void Hit(RectangleF area, string text, ChartRecord record) { hits.Add(new ChartHit { Area = area, Text = text, Record = record }); }
+        protected void Hit(RectangleF area, string text, ChartRecord record = null) { hits.Add(new ChartHit { Area = area, Text = text, Record = record }); }
         /// <summary>
         /// Scans from the last added area so top-drawn items win. Among areas with records, the one
         /// whose centre is nearest wins; otherwise the topmost plain area.
