@@ -10,6 +10,8 @@ namespace MagPang
     /// </summary>
     internal static class Program
     {
+        private const string IncompleteView = "The main view is missing key rows, history columns or chart tabs.";
+
         [STAThread]
         private static int Main(string[] args)
         {
@@ -28,54 +30,43 @@ namespace MagPang
         private static int RunSelfTests()
         {
             int passed = 0, failed = 0;
-            Report("SelfTests", delegate { return SelfTests.Run(); }, ref passed, ref failed);
-            Report("LiveTimelineTests", delegate { return "PASS: " + LiveTimelineTests.Run() + " live timeline checks."; }, ref passed, ref failed);
-            Action<MainForm>[] checks =
+            void Report(string name, Func<string> check)
             {
-                form => { if (!form.ValidateView()) throw new InvalidOperationException("The main view is missing key rows, history columns or chart tabs."); },
-                form => form.ValidateGraphs(),
-                form => form.ValidateTrainingUI(),
-                form => form.ValidateJumpJudgementUI(),
-                form => form.ValidateCycleGroupsUI(),
-                form => form.ValidateConfigurableInputUI(),
-                form => form.ValidateModifierKeyUI(),
-                form => form.ValidateSharedAttackKeyUI(),
-                form => form.ValidateDelayRangeUI(),
-                form => form.ValidateSettingsMinimumUI(),
-                form => form.ValidateTimingGuideUI()
-            };
-            string[] names =
+                try
+                {
+                    Console.WriteLine(name + ": " + check());
+                    passed++;
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(name + ": FAIL: " + ex.Message);
+                    failed++;
+                }
+            }
+            // Each check on a form gets its own preview form, so no state carries over between them.
+            void OnPreviewForm(string name, Action<MainForm> check)
             {
-                "ValidateView", "ValidateGraphs", "ValidateTrainingUI", "ValidateJumpJudgementUI", "ValidateCycleGroupsUI",
-                "ValidateConfigurableInputUI", "ValidateModifierKeyUI", "ValidateSharedAttackKeyUI", "ValidateDelayRangeUI",
-                "ValidateSettingsMinimumUI", "ValidateTimingGuideUI"
-            };
-            for (int i = 0; i < checks.Length; i++)
-            {
-                Action<MainForm> check = checks[i];
-                // Each check gets its own preview form, so no state carries over between them.
-                Report(names[i], delegate
+                Report(name, delegate
                 {
                     using (MainForm form = new MainForm(false)) check(form);
                     return "PASS";
-                }, ref passed, ref failed);
+                });
             }
+            Report("SelfTests", SelfTests.Run);
+            Report("LiveTimelineTests", delegate { return "PASS: " + LiveTimelineTests.Run() + " live timeline checks."; });
+            OnPreviewForm("ValidateView", form => { if (!form.ValidateView()) throw new InvalidOperationException(IncompleteView); });
+            OnPreviewForm("ValidateGraphs", form => form.ValidateGraphs());
+            OnPreviewForm("ValidateTrainingUI", form => form.ValidateTrainingUI());
+            OnPreviewForm("ValidateJumpJudgementUI", form => form.ValidateJumpJudgementUI());
+            OnPreviewForm("ValidateCycleGroupsUI", form => form.ValidateCycleGroupsUI());
+            OnPreviewForm("ValidateConfigurableInputUI", form => form.ValidateConfigurableInputUI());
+            OnPreviewForm("ValidateModifierKeyUI", form => form.ValidateModifierKeyUI());
+            OnPreviewForm("ValidateSharedAttackKeyUI", form => form.ValidateSharedAttackKeyUI());
+            OnPreviewForm("ValidateDelayRangeUI", form => form.ValidateDelayRangeUI());
+            OnPreviewForm("ValidateSettingsMinimumUI", form => form.ValidateSettingsMinimumUI());
+            OnPreviewForm("ValidateTimingGuideUI", form => form.ValidateTimingGuideUI());
             Console.WriteLine("{0} passed, {1} failed", passed, failed);
             return failed == 0 ? 0 : 1;
-        }
-
-        private static void Report(string name, Func<string> check, ref int passed, ref int failed)
-        {
-            try
-            {
-                Console.WriteLine(name + ": " + check());
-                passed++;
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine(name + ": FAIL: " + ex.Message);
-                failed++;
-            }
         }
 
         /// <summary>
@@ -90,7 +81,7 @@ namespace MagPang
                 using (MainForm form = new MainForm(false))
                 {
                     form.LoadDemoData();
-                    if (!form.ValidateView()) throw new InvalidOperationException("The main view is missing key rows, history columns or chart tabs.");
+                    if (!form.ValidateView()) throw new InvalidOperationException(IncompleteView);
                     string[] tabs = { "timeline.png", "intervals.png", "trend.png", "history.png" };
                     for (int tab = 0; tab < tabs.Length; tab++) Saved(directory, tabs[tab], () => form.SavePreview(directory, tab, tabs[tab]));
                     foreach (int seconds in new[] { 2, 5, 10 })
