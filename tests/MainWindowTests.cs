@@ -56,6 +56,19 @@ namespace MagPang.Tests
         }
 
         [Fact]
+        public void AlwaysOnTopCheckboxKeepsTheWindowOnTop()
+        {
+            using (MainForm form = Desktop.Open())
+            {
+                CheckBox onTop = Desktop.Find<CheckBox>(form).Find(box => box.Text == "항상 위에 표시");
+                onTop.Checked = true;
+                Assert.True(form.TopMost);
+                onTop.Checked = false;
+                Assert.False(form.TopMost);
+            }
+        }
+
+        [Fact]
         public void SettingsFileIsAppliedAtStartAndABrokenOneKeepsTheDefaults()
         {
             File.WriteAllText(Desktop.SettingsPath, "<settings><key skill='Magnum' code='81' /><key skill='DoubleFang' code='87' />" +
