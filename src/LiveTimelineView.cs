@@ -213,8 +213,9 @@ namespace MagPang
             scrollbar.LargeChange = (int)visibleDuration;
             scrollbar.SmallChange = (int)(visibleDuration / 20);
             // A WinForms scrollbar can only reach Maximum − LargeChange + 1 by user interaction.
-            // Adding LargeChange − 1 lets the thumb reach exactly max.
-            scrollbar.Maximum = max + scrollbar.LargeChange - 1;
+            // Adding the window width − 1 lets the thumb reach exactly max. LargeChange itself
+            // reads back clamped to the old range, so it is not used here.
+            scrollbar.Maximum = max + (int)visibleDuration - 1;
             // Value must lie within Minimum..Maximum or the setter throws. It is clamped to
             // 0..max.
             scrollbar.Value = (int)Math.Min(max, Math.Max(0, viewportStart - start));

@@ -462,9 +462,7 @@ namespace MagPang
                 // Violations are copied at the jump. A MissingJump added before restart cannot
                 // apply once a jump exists, so BuildResult prefers this copy.
                 completedViolations = new List<CycleViolation>(violations).AsReadOnly();
-                lastCompletedJumpAt = lastCompletedJumpAt.HasValue
-                    ? Math.Max(lastCompletedJumpAt.Value, timeMs)
-                    : timeMs;   // 점프는 순서가 바뀌어도 확정하지만, 다음 사이클 시간 계산에는 최신 점프 시각을 사용한다.
+                lastCompletedJumpAt = timeMs;   // 다음 사이클 시간 계산에는 마지막 점프 시각을 사용한다. 시각 역행 뒤에는 새 시계의 점프가 기준이 된다.
                 Stage = CycleStage.AwaitRestart;
                 // With numberResult false, Number shows the next number without consuming it. The
                 // same cycle is numbered for real when the next charge closes it, so both results

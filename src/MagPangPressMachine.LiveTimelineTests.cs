@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Windows.Forms;
 
 namespace MagPang
 {
@@ -134,6 +135,21 @@ namespace MagPang
             Check(absolute.EndMs == 1L && absolute.TryGetOffset(9223372036854775708L,
                 out long oneMillisecond) && oneMillisecond == 1L,
                 "Large absolute ticks lost millisecond precision.");
+            // The scrollbar starts with its default range of 100, narrower than the 5 s window.
+            // The range must still come from the window width, so following puts the thumb at the
+            // latest position 8000 - 5000 + 416 = 3416, at the right end of the track.
+            LiveTimelineStream scrolled = new LiveTimelineStream(8, 10000L);
+            scrolled.Arm(null);
+            scrolled.Append(Skill.Ducking, true, 0L, "D");
+            scrolled.Advance(8000L);
+            using (LiveTimelineView view = new LiveTimelineView { Stream = scrolled })
+            {
+                ScrollBar bar = null;
+                foreach (Control control in view.Controls)
+                    if (control is ScrollBar) bar = (ScrollBar)control;
+                Check(bar.Value == 3416 && bar.Maximum == 3416 + 5000 - 1,
+                    "The scrollbar range did not follow the window width.");
+            }
             TestCycleGroups();
             TestFailureSnapshots();
             TestInputIntervals();

@@ -326,6 +326,14 @@ public static class SelfTests {
             Require(session.Jumps[1].Violations.Count == 1 && session.Jumps[1].Violations[0].Kind == CycleViolationKind.RestartGap, "clock resynchronization cannot invent a valid restart gap");
             Require(session.Jumps[0].Violations.Count == 0 && session.References[0].Violations.Count == 0, "the prior completed judgement remains frozen");
         }, ref passed, failures);
+        Check("after a clock reversal the next jump becomes the restart anchor", delegate() {
+            Session session = Attempt(Skill.Ducking, 10000, 80, 260, 410, 440);
+            // The clock restarts near 0. The first attempt on it still meets the old 10440 ms
+            // jump, but the one after it is measured from the new jump at 540: 600-540=60.
+            Tap(session, Skill.Magnum, 0); session.Engine.Feed(Skill.Ducking, true, 100); Finish(session, Skill.Ducking, 100, 80, 260, 410, 440);
+            session.Engine.Feed(Skill.Sway, true, 600); Finish(session, Skill.Sway, 600, 80, 260, 410, 440);
+            Valid(session.Jumps[2]); Equal(session.Jumps[2].RestartGapMs, 60, "gap from the jump on the new clock");
+        }, ref passed, failures);
     }
 
     /// <summary>
