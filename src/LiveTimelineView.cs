@@ -206,7 +206,7 @@ namespace MagPang
             // Trimmed history or a shorter buffer then cannot leave the view outside the data.
             viewportStart = follow.Checked ? latest : Math.Max(start, Math.Min(latest, viewportStart));
             // The range is capped at int.MaxValue minus the window width, because Maximum below
-            // adds LargeChange and must still fit in an int.
+            // adds the window width and must still fit in an int.
             int max = (int)Math.Min(int.MaxValue - visibleDuration, Math.Max(0, latest - start));
             syncing = true;
             scrollbar.Minimum = 0;
