@@ -241,11 +241,11 @@ namespace MagPang
                     else if (input.OffsetMs == 0) start.Carried = false;
                     continue;
                 }
-                HoldStart open_start;
-                if (!open.TryGetValue(input.Skill, out open_start)) continue;
+                HoldStart openStart;
+                if (!open.TryGetValue(input.Skill, out openStart)) continue;
                 // A release earlier than its press draws nothing, but the hold is still closed so
                 // that a later press can start a fresh one.
-                if (input.OffsetMs >= open_start.Offset) Hold(g, plot, maximum, input.Skill, open_start, input.OffsetMs, false);
+                if (input.OffsetMs >= openStart.Offset) Hold(g, plot, maximum, input.Skill, openStart, input.OffsetMs, false);
                 open.Remove(input.Skill);
             }
             // The open holds run to the cycle end when it is known and otherwise to the elapsed

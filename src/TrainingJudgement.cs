@@ -141,8 +141,8 @@ namespace MagPang
         public static long Expand(uint inputTick, long uptimeNow)
         {
             if (uptimeNow < 0) throw new ArgumentOutOfRangeException("uptimeNow");
-            long base32 = uptimeNow & ~0xFFFFFFFFL;
-            long candidate = base32 + inputTick;
+            long highBits = uptimeNow & ~0xFFFFFFFFL;
+            long candidate = highBits + inputTick;
             // 이벤트는 지연·큐잉될 수 있으므로 가장 가까운 32비트 경계의 wrap을 복원합니다.
             if (candidate - uptimeNow > 0x80000000L) candidate -= 0x100000000L;
             else if (uptimeNow - candidate > 0x80000000L) candidate += 0x100000000L;

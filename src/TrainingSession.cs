@@ -95,14 +95,14 @@ namespace MagPang
             // Elapsed time is the paused total plus the live segment, so repeated snapshots while
             // measuring grow without changing state. Rates are null rather than zero or infinite
             // until time exists; for example 3 completed in 1500 ms gives 2.0 per second.
-            long synthesisMs = accumulatedMs + (measuring ? CurrentSegmentMs(timeMs) : 0L);
+            long elapsedMs = accumulatedMs + (measuring ? CurrentSegmentMs(timeMs) : 0L);
             return new TrainingSessionSnapshot
             {
-                ElapsedMs = synthesisMs,
+                ElapsedMs = elapsedMs,
                 CompletedCount = completedCount,
                 ValidCount = validCount,
-                CompletedPerSecond = synthesisMs <= 0L ? (double?)null : completedCount * 1000.0 / synthesisMs,
-                ValidPerSecond = synthesisMs <= 0L ? (double?)null : validCount * 1000.0 / synthesisMs,
+                CompletedPerSecond = elapsedMs <= 0L ? (double?)null : completedCount * 1000.0 / elapsedMs,
+                ValidPerSecond = elapsedMs <= 0L ? (double?)null : validCount * 1000.0 / elapsedMs,
                 WaitingForInput = armed && !measuring,
                 IsMeasuring = measuring
             };
