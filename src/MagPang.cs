@@ -91,7 +91,7 @@ internal sealed class TrendChart : ChartSurface {
     if (recent.Count == 0) { Empty(g, "차지 후 점프를 누르면 점프 완료 시간의 추이가 표시됩니다."); return; }
     if (Width < 240 || Height < 130) { Empty(g, "창을 넓혀 주기 추이를 확인하세요."); return; }
     RectangleF plot = new RectangleF(65, 31, Math.Max(1, Width - 86), Math.Max(30, Height - 76));
-    double min = 440, max = 440;
+    double min = TrainingOptions.MinimumCycleMs, max = TrainingOptions.MinimumCycleMs;
     foreach (ChartRecord item in displayed) { min = Math.Min(min, item.Result.JumpCompletionMs.Value); max = Math.Max(max, item.Result.JumpCompletionMs.Value); }
     foreach (ChartRecord item in recent) { min = Math.Min(min, item.GoalLowerMs); max = Math.Max(max, item.GoalUpperMs); }
     double pad = Math.Max(25, (max - min) * .13); min = Math.Max(0, min - pad); max += pad;
@@ -138,13 +138,13 @@ internal sealed class TrendChart : ChartSurface {
             ChartRecord item = recent[i]; long target = item.TargetCycleMs;
             float center = Map(item.Attempt, first, last, plot.Left, plot.Width), left = i == 0 ? plot.Left : (center + Map(recent[i - 1].Attempt, first, last, plot.Left, plot.Width)) / 2, right = i == recent.Count - 1 ? plot.Right : (center + Map(recent[i + 1].Attempt, first, last, plot.Left, plot.Width)) / 2;
             float ty = plot.Bottom - Map(target, low, high, 0, plot.Height);
-            if (target != 440) {
+            if (target != TrainingOptions.MinimumCycleMs) {
             g.DrawLine(targetPen, left, ty, right, ty);
             Hit(new RectangleF(left, ty - 5, Math.Max(3, right - left), 10), "시도 #" + item.Attempt + " · " + ChartMath.GoalDescription(item) + "\n목표와 오차를 바꾸어도 이 기록의 기준은 유지됩니다.", null);
             }
             float lower = plot.Bottom - Map(item.GoalLowerMs, low, high, 0, plot.Height), upper = plot.Bottom - Map(item.GoalUpperMs, low, high, 0, plot.Height);
-            if (item.GoalLowerMs != target && item.GoalLowerMs != 440) g.DrawLine(tolerancePen, left, lower, right, lower);
-            if (item.GoalUpperMs != target && item.GoalUpperMs != 440) g.DrawLine(tolerancePen, left, upper, right, upper);
+            if (item.GoalLowerMs != target && item.GoalLowerMs != TrainingOptions.MinimumCycleMs) g.DrawLine(tolerancePen, left, lower, right, lower);
+            if (item.GoalUpperMs != target && item.GoalUpperMs != TrainingOptions.MinimumCycleMs) g.DrawLine(tolerancePen, left, upper, right, upper);
             if (i > 0) {
               long oldTarget = recent[i - 1].TargetCycleMs;
               if (oldTarget != target) {
@@ -164,7 +164,7 @@ internal sealed class TrendChart : ChartSurface {
         g.DrawLine(grid, plot.Left, y, plot.Right, y);
         TextAt(g, value.ToString("0", System.Globalization.CultureInfo.InvariantCulture), new RectangleF(1, y - 9, plot.Left - 8, 18), Palette.Muted, StringAlignment.Far);
       }
-      float gy = plot.Bottom - Map(440, low, high, 0, plot.Height); g.DrawLine(goal, plot.Left, gy, plot.Right, gy);
+      float gy = plot.Bottom - Map(TrainingOptions.MinimumCycleMs, low, high, 0, plot.Height); g.DrawLine(goal, plot.Left, gy, plot.Right, gy);
       Hit(new RectangleF(plot.Left, gy - 4, plot.Width, 8), "훈련 통과의 절대 허용하한 440ms\n각 기록의 실제 하한은 max(440, 목표-오차)입니다. 3단계 연계·차지 유지·입력 순서와 이번 시작 전 간격도 함께 충족해야 합니다.", null);
       int intervals = Math.Min(4, Math.Max(0, last - first));
       for (int i = 0; i <= intervals; i++) {

@@ -731,7 +731,7 @@ namespace MagPang
             Validate(target, tolerance);
             // The lower bound never goes below 440ms. For example, target 500 with tolerance 100
             // gives 440, not 400.
-            return Math.Max(440, target - tolerance);
+            return Math.Max(TrainingOptions.MinimumCycleMs, target - tolerance);
         }
 
         public static long UpperBound(long target, long tolerance)
@@ -757,7 +757,7 @@ namespace MagPang
 
         private static void Validate(long target, long tolerance)
         {
-            if (target < 440) throw new ArgumentOutOfRangeException("target", "목표 시간은 440ms 이상이어야 합니다.");
+            if (target < TrainingOptions.MinimumCycleMs) throw new ArgumentOutOfRangeException("target", "목표 시간은 440ms 이상이어야 합니다.");
             if (tolerance < 0) throw new ArgumentOutOfRangeException("tolerance", "허용 오차는 0ms 이상이어야 합니다.");
         }
     }

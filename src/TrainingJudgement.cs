@@ -90,7 +90,7 @@ namespace MagPang
             if (result == null) throw new ArgumentNullException("result", "분석할 사이클 기록이 필요합니다.");
             TrainingFeedback f = new TrainingFeedback();
             // Total delta uses a fixed 440ms, not the configured target.
-            f.TotalDeltaMs = result.JumpCompletionMs.HasValue ? result.JumpCompletionMs.Value - 440L : (long?)null;
+            f.TotalDeltaMs = result.JumpCompletionMs.HasValue ? result.JumpCompletionMs.Value - TrainingOptions.MinimumCycleMs : (long?)null;
             // Buffer/Super 최대 한계를 사람의 판단시간에 쓰지 않도록 분리해 표시합니다.
             f.AddInterval("차지 → 매그넘", result.ToMagnumMs, result.ChargeToMagnumMinMs, result.ChargeToMagnumMaxMs);
             f.AddInterval("매그넘 → 더블팡", result.MagnumToDoubleMs, result.MagnumToDoubleMinMs, result.MagnumToDoubleMaxMs, result.SharedAttackInput);

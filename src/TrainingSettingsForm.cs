@@ -110,7 +110,7 @@ namespace MagPang
             goalPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             goalPanel.Controls.Add(MakeLabel("차지 시작 → 점프 목표 시간", Palette.Text), 0, 0);
             goalPanel.Controls.Add(MakeLabel("허용 오차 (±)", Palette.Text), 1, 0);
-            targetInput = MakeTimeInput("targetCycleInput", "차지 시작부터 점프 누름까지 목표 시간 밀리초", 440, current.TargetCycleMs);
+            targetInput = MakeTimeInput("targetCycleInput", "차지 시작부터 점프 누름까지 목표 시간 밀리초", TrainingOptions.MinimumCycleMs, current.TargetCycleMs);
             toleranceInput = MakeTimeInput("toleranceInput", "목표 시간의 허용 오차 밀리초", 0, current.ToleranceMs);
             goalPanel.Controls.Add(MakeTimeInputRow(targetInput), 0, 1);
             goalPanel.Controls.Add(MakeTimeInputRow(toleranceInput), 1, 1);
@@ -294,7 +294,7 @@ namespace MagPang
         {
             long target;
             long tolerance;
-            if (!TryReadTimeInput(targetInput, 440L, out target)
+            if (!TryReadTimeInput(targetInput, TrainingOptions.MinimumCycleMs, out target)
                 || !TryReadTimeInput(toleranceInput, 0L, out tolerance))
             {
                 rangeLabel.Text = "목표는 440ms 이상, 허용 오차는 0ms 이상으로 입력하세요.";
@@ -334,7 +334,7 @@ namespace MagPang
             long doubleToReleaseMaximum;
             // Inputs are parsed from Text, not Value, so a half-typed or out-of-range entry is
             // caught live instead of waiting for the NumericUpDown to clamp it on focus loss.
-            if (!TryReadTimeInput(targetInput, 440L, out target)
+            if (!TryReadTimeInput(targetInput, TrainingOptions.MinimumCycleMs, out target)
                 || !TryReadTimeInput(toleranceInput, 0L, out tolerance)
                 || !TryReadTimeInput(chargeToMagnumInput, 0L, out chargeToMagnumMinimum)
                 || (!sharedAttackKey && !TryReadTimeInput(magnumToDoubleInput, 0L, out magnumToDoubleMinimum))
@@ -375,7 +375,7 @@ namespace MagPang
             // The fastest possible cycle is the sum of phase minimums, but never less than the
             // 300ms hold or the 440ms floor. For example 50 + 0 + 100 = 150 becomes 440, and 200 +
             // 150 + 200 = 550 stays 550.
-            decimal requiredMinimum = Math.Max(440m, Math.Max(300m, (decimal)chargeToMagnumMinimum
+            decimal requiredMinimum = Math.Max(TrainingOptions.MinimumCycleMs, Math.Max(300m, (decimal)chargeToMagnumMinimum
                 + (decimal)magnumToDoubleMinimum + doubleToReleaseMinimum));
             // Only the upper bound is compared, because reaching it means some time inside the
             // window can be hit; a lower bound under the minimum is not a failure.
