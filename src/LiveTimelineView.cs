@@ -319,7 +319,7 @@ namespace MagPang
                 // The sum is done in decimal so that a large offset plus a duration cannot
                 // overflow a long. The selection counts as removed only when its whole span ends
                 // before the retained start.
-                bool removedSelection = owner.record != null && owner.record.Result != null && data.TryGetOffset(owner.record.Result.StartedAt, out selectedStart) && (decimal)selectedStart + (decimal)(owner.record.Result.JumpCompletionMs ?? owner.record.Result.ElapsedMs) < data.RetainedStartMs;
+                bool removedSelection = owner.record != null && owner.record.Result != null && data.TryGetOffset(owner.record.Result.StartedAt, out selectedStart) && (decimal)selectedStart + (owner.record.Result.JumpCompletionMs ?? owner.record.Result.ElapsedMs) < data.RetainedStartMs;
                 if (removedSelection) text = "선택 기록의 입력은 보관 범위를 지났습니다. · " + text;
                 RectangleF footerText = new RectangleF(8, Height - footer, Width - 16, footer);
                 TextAt(graphics, text, footerText, Palette.Muted, StringAlignment.Near);
@@ -418,7 +418,7 @@ namespace MagPang
                 double selectedEnd = attackStart + (selected.Result.JumpCompletionMs ?? selected.Result.ElapsedMs);
                 // The right edge is computed in double because selectedEnd is a double offset plus
                 // duration. It is clipped to the window end.
-                float left = X(Math.Max(start, attackStart), plot, start), right = plot.Left + (float)((Math.Min((double)finish, selectedEnd) - start) / owner.visibleDuration * plot.Width);
+                float left = X(Math.Max(start, attackStart), plot, start), right = plot.Left + (float)((Math.Min(finish, selectedEnd) - start) / owner.visibleDuration * plot.Width);
                 // Drawn only when the span actually overlaps the window and is at least a pixel
                 // wide.
                 if (right > left && selectedEnd >= start && attackStart <= finish)
@@ -428,8 +428,8 @@ namespace MagPang
                 double goalStart = attackStart + selected.GoalLowerMs, goalEnd = attackStart + selected.GoalUpperMs;
                 if (goalEnd >= start && goalStart <= finish)
                 {
-                    float goalLeft = plot.Left + (float)((Math.Max((double)start, goalStart) - start) / owner.visibleDuration * plot.Width);
-                    float goalRight = plot.Left + (float)((Math.Min((double)finish, goalEnd) - start) / owner.visibleDuration * plot.Width);
+                    float goalLeft = plot.Left + (float)((Math.Max(start, goalStart) - start) / owner.visibleDuration * plot.Width);
+                    float goalRight = plot.Left + (float)((Math.Min(finish, goalEnd) - start) / owner.visibleDuration * plot.Width);
                     using (Pen pen = new Pen(ChartSurface.TrainingTarget, 2f)) g.DrawLine(pen, goalLeft, plot.Top + 2, goalRight, plot.Top + 2);
                 }
                 double targetMoment = attackStart + selected.TargetCycleMs;
@@ -743,7 +743,7 @@ namespace MagPang
                 long retainedStart = 0;
                 bool hasSelection = owner.record != null && owner.record.Result != null && data.TryGetOffset(owner.record.Result.StartedAt, out retainedStart);
                 // Decimal again, so offset plus duration cannot overflow.
-                decimal selectedEnd = hasSelection ? (decimal)retainedStart + (decimal)(owner.record.Result.JumpCompletionMs ?? owner.record.Result.ElapsedMs) : 0;
+                decimal selectedEnd = hasSelection ? (decimal)retainedStart + (owner.record.Result.JumpCompletionMs ?? owner.record.Result.ElapsedMs) : 0;
                 for (int i = data.FindFirstAtOrAfter(start); i < data.Count; i++)
                 {
                     LiveTimelineEvent item = data.GetEvent(i);
@@ -783,7 +783,7 @@ namespace MagPang
                     // An input belongs to the selection if it lies in [start, end]. At exactly the
                     // end, a charge press is excluded, because it belongs to the next cycle,
                     // unless end equals start.
-                    bool selectedInput = hasSelection && item.OffsetMs >= retainedStart && (decimal)item.OffsetMs <= selectedEnd && (!((decimal)item.OffsetMs == selectedEnd) || item.OffsetMs <= retainedStart || !item.IsDown || !ChartMath.IsCharge(item.Skill));
+                    bool selectedInput = hasSelection && item.OffsetMs >= retainedStart && item.OffsetMs <= selectedEnd && (!(item.OffsetMs == selectedEnd) || item.OffsetMs <= retainedStart || !item.IsDown || !ChartMath.IsCharge(item.Skill));
                     visibleInputs.Add(new InputVisual { Input = item, X = x, Y = y, RowTop = rowTop, Selected = selectedInput, Tip = tip });
                 }
 

@@ -22,7 +22,7 @@ internal sealed class IntervalChart : ChartSurface {
     float value = Math.Min(160, Width * 0.27f);
     float plotWidth = Math.Max(30, Width - label - value - 24);
     int n = all.Count;
-    float top = 42, row = n == 0 ? 25 : (float)Math.Min(46, Math.Max(13, (Height - top - 48) / n));
+    float top = 42, row = n == 0 ? 25 : Math.Min(46, Math.Max(13, (Height - top - 48) / n));
     double max = 0;
     foreach (TrainingInterval item in all) {
       max = Math.Max(max, Math.Max(item.ActualMs, item.SharedInput ? 0 : item.TargetMs));

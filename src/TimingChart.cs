@@ -195,10 +195,10 @@ namespace MagPang
         private void DrawIdeal(Graphics g, RectangleF plot, double maximum, CycleResult result)
         {
             IdealMarker(g, plot, maximum, result.ChargeSkill, 0, "차지 시작");
-            IdealMarker(g, plot, maximum, Skill.Magnum, (decimal)result.ChargeToMagnumMinMs, "매그넘 누름");
+            IdealMarker(g, plot, maximum, Skill.Magnum, result.ChargeToMagnumMinMs, "매그넘 누름");
             // When the attack input is shared, the DoubleFang marker sits at the same time as the
             // Magnum marker instead of adding the Magnum-to-DoubleFang gap.
-            IdealMarker(g, plot, maximum, Skill.DoubleFang, (decimal)result.ChargeToMagnumMinMs + (result.SharedAttackInput ? 0 : (decimal)result.MagnumToDoubleMinMs), result.SharedAttackInput ? "더블팡 공용키 누름" : "더블팡 누름");
+            IdealMarker(g, plot, maximum, Skill.DoubleFang, (decimal)result.ChargeToMagnumMinMs + (result.SharedAttackInput ? 0 : result.MagnumToDoubleMinMs), result.SharedAttackInput ? "더블팡 공용키 누름" : "더블팡 누름");
             // The charge release and the reference jump share the same time, because a jump at the
             // same moment as the release is accepted.
             IdealMarker(g, plot, maximum, result.ChargeSkill, ChartMath.MinimumReleaseMs(result), "차지 해제");

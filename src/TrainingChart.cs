@@ -227,7 +227,7 @@ namespace MagPang
             string gapText = gap.HasValue ? "Δ" + gap.Value + "ms" : "Δ—", full = gapText + " · @" + cumulative + "ms";
             // The longer text is tried first, falling back to the delta alone when space is tight.
             string[] variants = includeCumulative ? new[] { full, gapText } : new[] { gapText };
-            float textHeight = Math.Min(rowHeight, (float)Math.Max(16, Font.Height));
+            float textHeight = Math.Min(rowHeight, Math.Max(16, Font.Height));
             // 시간은 부호가 생긴 아래 행의 눈금·마커와 겹치지 않게 연결선 바깥 행에 둡니다.
             float topY = rowTop, bottomY = rowTop + rowHeight - textHeight;
             // Press labels try the top of the row first; release labels try the bottom first.

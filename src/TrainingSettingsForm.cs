@@ -359,8 +359,8 @@ namespace MagPang
             // The maxima are summed as decimal because an unlimited phase reads as long.MaxValue;
             // two such values would overflow a long sum, while decimal holds them exactly.
             decimal maximumPhaseTotal = (decimal)chargeToMagnumMaximum
-                + (decimal)magnumToDoubleMaximum
-                + (decimal)doubleToReleaseMaximum;
+                + magnumToDoubleMaximum
+                + doubleToReleaseMaximum;
             // The charge must be held a fixed 300ms, so if every phase maximum together is shorter
             // than that, no cycle can pass. For example 100 + 0 + 150 = 250 fails.
             if (maximumPhaseTotal < 300m)
@@ -376,7 +376,7 @@ namespace MagPang
             // 300ms hold or the 440ms floor. For example 50 + 0 + 100 = 150 becomes 440, and 200 +
             // 150 + 200 = 550 stays 550.
             decimal requiredMinimum = Math.Max(TrainingOptions.MinimumCycleMs, Math.Max(300m, (decimal)chargeToMagnumMinimum
-                + (decimal)magnumToDoubleMinimum + doubleToReleaseMinimum));
+                + magnumToDoubleMinimum + doubleToReleaseMinimum));
             // Only the upper bound is compared, because reaching it means some time inside the
             // window can be hit; a lower bound under the minimum is not a failure.
             long upperBound = TrainingGoal.UpperBound(target, tolerance);
