@@ -428,7 +428,7 @@ namespace MagPang
             /// Combines both fields so identical ids with different start times land in separate
             /// entries.
             /// </summary>
-            public override int GetHashCode() { long id = attemptId; return (id.GetHashCode() * 397) ^ startedAt.GetHashCode(); }
+            public override int GetHashCode() { return (attemptId.GetHashCode() * 397) ^ startedAt.GetHashCode(); }
         }
     }
 }

@@ -608,10 +608,10 @@ namespace MagPang
                 ChargeHoldMs = Difference(Progress.ReleaseAt, Progress.StartTime),
                 ReleaseToJumpMs = Difference(Progress.JumpAt, Progress.ReleaseAt),
                 JumpCompletionMs = Difference(Progress.JumpAt, Progress.StartTime),
-                    JumpConditionsMet = Progress.JumpAt.HasValue && jumpConditionsMet,
-                    Basis = Basis,
-                    Errors = new List<string>(errors),
-                    Violations = new List<CycleViolation>(Progress.JumpAt.HasValue && completedViolations != null ? completedViolations : violations).AsReadOnly(),
+                JumpConditionsMet = Progress.JumpAt.HasValue && jumpConditionsMet,
+                Basis = Basis,
+                Errors = new List<string>(errors),
+                Violations = new List<CycleViolation>(Progress.JumpAt.HasValue && completedViolations != null ? completedViolations : violations).AsReadOnly(),
                 HeldAtStart = new List<Skill>(Progress.HeldAtStart),
                 InputsTruncated = Progress.InputsTruncated
             };
