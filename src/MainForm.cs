@@ -2525,8 +2525,8 @@ namespace MagPang
         {
             List<int> keys = new List<int>();
             foreach (Keys key in mapping.Values) keys.Add((int)key);
-            keys.Add(0x77); // F8
-            keys.Add(0x78); // F9
+            keys.Add((int)Keys.F8);
+            keys.Add((int)Keys.F9);
             return keys;
         }
 
